@@ -7,6 +7,24 @@ namespace ApplicationUpdater.Shared.Helpers
     {
         [System.Runtime.InteropServices.DllImport("libc")] static extern int uname(System.IntPtr buffer);
 
+        /// <summary>
+        /// A Mac reports PlatformID.Unix on .NET, as Linux does; uname's system name tells them apart.
+        /// </summary>
+        static bool IsMac(System.PlatformID id)
+        {
+            // struct utsname is at most a few hundred bytes on any Unix; the system name comes first.
+            System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
+            try
+            {
+                return id == System.PlatformID.Unix && uname(buffer) == 0
+                    && System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer) == "Darwin";
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            }
+        }
+
         public static Platforms GetCurrentPlatform()
         {
             System.PlatformID id = System.Environment.OSVersion.Platform;
