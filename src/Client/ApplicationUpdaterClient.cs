@@ -54,7 +54,10 @@ namespace ApplicationUpdater.Client
 		private string GetServerRootPath()
 		{
 			if(string.IsNullOrWhiteSpace(serverRootPath))
-				serverRootPath = Settings.GetValue("serverRootPath", DEFAULT_SERVER_ROOT_PATH);
+				serverRootPath = Settings.GetValue<string>("serverRootPath", null);
+
+			if(string.IsNullOrWhiteSpace(serverRootPath))
+				serverRootPath = DEFAULT_SERVER_ROOT_PATH;
 
 			return serverRootPath;
 		}
@@ -273,13 +276,12 @@ namespace ApplicationUpdater.Client
 
 			//Compare - Version update - Local
 			BuildManifest compareToLocal = BuildManifest.CompareFiles(serverBuildManifest, localBuildManifest);
-			// Returning early also avoids a division by zero in the segment size below.
+			// Returning early also avoids a division by zero in the progress below.
 			if (compareToLocal.files.Count == 0)
 				return compareToLocal;
 
-			int filesStarted = 0;
+			int filesEnded = 0;
 			int filesCompleted = 0;
-			float segment = 1f / compareToLocal.files.Count;
 			var errorsLog = new ConcurrentQueue<Exception>();
 
 			// Leftovers from an earlier attempt at this version are removed so stale partial files
@@ -296,10 +298,6 @@ namespace ApplicationUpdater.Client
 					Parallel.ForEach(
 						compareToLocal.files, file =>
 						{
-							// Progress counts started files, not finished ones, so it can reach 1
-							// before all downloads end.
-							Interlocked.Increment(ref filesStarted);
-
 							try
 							{
 #pragma warning disable CS0612
@@ -330,7 +328,10 @@ namespace ApplicationUpdater.Client
 							}
 							finally
 							{
-								onApplicationUpdateProgress?.Invoke(this, segment * filesStarted);
+								// Progress is the share of files that have ended, each counted once; the
+								// lock keeps the reports rising.
+								lock (errorsLog)
+									onApplicationUpdateProgress?.Invoke(this, (float)++filesEnded / compareToLocal.files.Count);
 							}
 						}
 					);

@@ -1,16 +1,16 @@
 namespace ApplicationUpdater.Shared
 {
     /// <summary>
-    /// Info is zero, so a HasFlag(Info) test is always true; only Warning and Error are real bits.
+    /// Each level is a bit of its own, so Logger.logLevel can hide any of them.
     /// </summary>
     [Flags]
     public enum LogLevel
     {
-        Info = 0,
+        Info = 1 << 0,
 
-        Warning = 1 << 0,
+        Warning = 1 << 1,
 
-        Error = 1 << 1,
+        Error = 1 << 2,
 
         All = Info | Warning | Error
     }
