@@ -12,7 +12,7 @@ namespace ApplicationUpdater.Shared.Helpers
         /// </summary>
         static bool IsMac(System.PlatformID id)
         {
-            // struct utsname is at most a few hundred bytes on any Unix; the system name comes first.
+            // struct utsname is well under 8 KiB on any Unix (1280 bytes on a Mac); the system name comes first.
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
             try
             {
