@@ -62,6 +62,8 @@ namespace ApplicationUpdater.Tests
             Assert.Equal("hello\n", File.ReadAllText(Path.Combine(folder, "unzipped/b/hello.txt")));
             FileHelper.DeleteFolder(Path.Combine(folder, "unzipped"));
             Assert.False(Directory.Exists(Path.Combine(folder, "unzipped")));
+            File.WriteAllText(Path.Combine(folder, "corrupt.zip"), "not a zip");
+            await Assert.ThrowsAsync<InvalidDataException>(() => FileHelper.UncompressFile(Path.Combine(folder, "corrupt.zip"), Path.Combine(folder, "unzipped")));
 
             bool ran = false;
             await FileHelper.ThreadedTask(() => { Thread.Sleep(50); ran = true; });
@@ -76,7 +78,9 @@ namespace ApplicationUpdater.Tests
         public void ReadsAMacBundleVersion()
         {
             FileHelper.WriteAllText(Path.Combine(folder, "Contents/Info.plist"),
-                "<plist><dict><key>CFBundleName</key><string>Studio</string><key>CFBundleShortVersionString</key><string>5.4.3</string></dict></plist>");
+                "<plist><dict><key>CFBundleName</key><string>Studio</string><key>CFBundleDocumentTypes</key><array>" +
+                "<dict><key>CFBundleTypeName</key><string>A</string></dict><dict><key>CFBundleTypeName</key><string>B</string></dict>" +
+                "</array><key>CFBundleShortVersionString</key><string>5.4.3</string></dict></plist>");
 
             Assert.Equal(new Version(5, 4, 3), FileHelper.GetInfoPListVersion(folder));
             Assert.Equal(new Version(), FileHelper.GetInfoPListVersion(Path.Combine(folder, "missing")));
@@ -106,13 +110,17 @@ namespace ApplicationUpdater.Tests
                 await Task.Delay(50);
             Assert.Equal(1f, total, 3);
             Assert.True(File.Exists(Path.Combine(folder, "copy/data.json")));
+            var failed = new TaskCompletionSource();
+            WebServiceHelper.DownloadFile(host.Url + "/missing", Path.Combine(folder, "copy/missing"), null, () => failed.SetResult());
+            await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.False(File.Exists(Path.Combine(folder, "copy/missing")));
 
-            Assert.Equal(new FileInfo(Path.Combine(folder, "sub dir/data.json")).Length, await WebServiceHelper.GetServerFileSize(url));
-            // A failed size request leaves its WebClient in use until the requests are cancelled.
             await Assert.ThrowsAsync<WebException>(() => WebServiceHelper.GetServerFileSize(host.Url + "/missing"));
-            await Assert.ThrowsAsync<Exception>(() => WebServiceHelper.GetServerFileSize(url));
+            Assert.Equal(new FileInfo(Path.Combine(folder, "sub dir/data.json")).Length, await WebServiceHelper.GetServerFileSize(url));
+            // The client's Dispose cancels a size request under way.
+            var pending = WebServiceHelper.GetServerFileSize(url);
             new ApplicationUpdaterClient_Reloader().Dispose();
-            Assert.True(await WebServiceHelper.GetServerFileSize(url) > 0);
+            await Assert.ThrowsAsync<WebException>(() => pending);
         }
 
         class Recorder : ILogger

@@ -37,7 +37,7 @@ namespace ApplicationUpdater.Shared.Helpers
 
             var result = new BuildManifest.ManifestItem();
 
-            result.fileName = (fileName.Replace(parentFolder ?? "",""));
+            result.fileName = (fileName.Remove(0, (parentFolder ?? "").Length));
             while (result.fileName.StartsWith("/") || result.fileName.StartsWith("\\"))
             {
                 result.fileName = result.fileName.Remove(0, 1);

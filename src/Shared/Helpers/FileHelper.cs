@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.IO.Compression;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace ApplicationUpdater.Shared.Helpers
 {
@@ -105,7 +106,7 @@ namespace ApplicationUpdater.Shared.Helpers
 
             var doc = XDocument.Load(file);
 
-            var plistDict = doc.Descendants("dict").SelectMany(d =>
+            var plistDict = doc.Root.Elements("dict").SelectMany(d =>
                         d.Elements("key").Zip(
                         d.Elements().Where(e => e.Name != "key"),
                         (k, v) => new { Key = k, Value = v }));
@@ -136,9 +137,17 @@ namespace ApplicationUpdater.Shared.Helpers
 
         public static async Task ThreadedTask(Action action)
         {
+            ExceptionDispatchInfo error = null;
             var thread = new Thread(() =>
             {
-                action.Invoke();
+                try
+                {
+                    action.Invoke();
+                }
+                catch (Exception e)
+                {
+                    error = ExceptionDispatchInfo.Capture(e);
+                }
             });
             thread.IsBackground = true;
             thread.Start();
@@ -147,6 +156,8 @@ namespace ApplicationUpdater.Shared.Helpers
             {
                 await Task.Delay(10);
             }
+
+            error?.Throw();
         }
 
         public static bool IsProcessRunning(string name)
@@ -175,7 +186,7 @@ namespace ApplicationUpdater.Shared.Helpers
             else
             {
                 var fileVersion = FileVersionInfo.GetVersionInfo(applicationExecutablePath).FileVersion;
-                return new Version(fileVersion);
+                return fileVersion == null ? new Version() : new Version(fileVersion);
             }
         }
 

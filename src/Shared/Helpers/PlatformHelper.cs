@@ -49,7 +49,7 @@ namespace ApplicationUpdater.Shared.Helpers
 
         public static void RunAsAdmin(string filePath, string[] args,string workingDirectory = null)
         {
-            var proc = new System.Diagnostics.Process();
+            using var proc = new System.Diagnostics.Process();
             proc.StartInfo.FileName = filePath;
             proc.StartInfo.UseShellExecute = true;
             proc.StartInfo.Verb = "runas";

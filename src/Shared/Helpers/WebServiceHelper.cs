@@ -31,14 +31,17 @@ namespace ApplicationUpdater.Shared.Helpers
                 onFinish?.Invoke();
                 return staticFileData;
             }
-            catch(WebException ex)
+            catch(WebException)
             {
-                throw ex;
+                fileClient.Dispose();
+                onFinish?.Invoke();
+                throw;
             }
             catch
             {
+                fileClient.Dispose();
                 onFinish?.Invoke();
-                return null;
+                throw;
             }
         }
 
@@ -66,7 +69,7 @@ namespace ApplicationUpdater.Shared.Helpers
                     errors.Add(e.Message);
                 }
 
-                if (!success && --retryCount >= 0)
+                if (!success && --retryCount > 0)
                     await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, MAX_RETRIES - retryCount)), cancellationToken);
             }
 
@@ -93,6 +96,9 @@ namespace ApplicationUpdater.Shared.Helpers
             
             client.DownloadFileCompleted += delegate (object sender, System.ComponentModel.AsyncCompletedEventArgs e)
             {
+                // A failed or cancelled download leaves no file behind, so the caller can tell it apart
+                if (e.Error != null || e.Cancelled)
+                    FileHelper.DeleteFile(filePath);
                 onFinish?.Invoke();
                 client.Dispose();
                 client = null;
@@ -109,6 +115,7 @@ namespace ApplicationUpdater.Shared.Helpers
                 onFinish?.Invoke();
                 client.Dispose();
                 client = null;
+                throw;
             }
         }
 
@@ -127,12 +134,16 @@ namespace ApplicationUpdater.Shared.Helpers
                 throw new Exception("WebClient already in use");
 
             webClient = new WebClient();
-            await webClient.OpenReadTaskAsync(new Uri(url));
-            var size = Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
-            
-            webClient.Dispose();
-            webClient = null;
-            return size;
+            try
+            {
+                using var response = await webClient.OpenReadTaskAsync(new Uri(url));
+                return Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
+            }
+            finally
+            {
+                webClient?.Dispose();
+                webClient = null;
+            }
         }
 
         public static void CancellAllRequests()
