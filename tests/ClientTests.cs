@@ -74,7 +74,7 @@ namespace ApplicationUpdater.Tests
 
         class ServerPaths : ApplicationUpdaterClient_JalvorixStudio
         {
-            public string ConfigFilePath => GetSeverConfigFilePath();
+            public string ConfigFilePath => GetServerConfigFilePath();
         }
 
         [Fact]

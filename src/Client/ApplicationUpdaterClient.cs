@@ -113,7 +113,7 @@ namespace ApplicationUpdater.Client
 			if (!string.IsNullOrWhiteSpace(latestVersionOverride))
 				return new Version(latestVersionOverride);
 
-			ServerManifest serverManifest = await WebServiceHelper.DownloadJsonFile<ServerManifest>(GetSeverConfigFilePath());
+			ServerManifest serverManifest = await WebServiceHelper.DownloadJsonFile<ServerManifest>(GetServerConfigFilePath());
 			onConfigDownload?.Invoke(this, serverManifest);
 
 			return serverManifest.latestVersion;
@@ -225,7 +225,7 @@ namespace ApplicationUpdater.Client
 
 			//Server
 			BuildManifest serverBuildManifest =
-				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetSeverBuildManifestFilePath(versionUpdate));
+				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetServerBuildManifestFilePath(versionUpdate));
 
 			//Compare - Version update - Local
 			BuildManifest compareToLocal = BuildManifest.CompareFiles(serverBuildManifest, localBuildManifest);
@@ -271,7 +271,7 @@ namespace ApplicationUpdater.Client
 
             //Server
             BuildManifest serverBuildManifest =
-				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetSeverBuildManifestFilePath(versionUpdate));
+				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetServerBuildManifestFilePath(versionUpdate));
 			serverBuildManifest.Sort();
 
 			//Compare - Version update - Local
@@ -377,7 +377,7 @@ namespace ApplicationUpdater.Client
 
 			//Server
 			BuildManifest serverBuildManifest =
-				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetSeverBuildManifestFilePath(version));
+				await WebServiceHelper.DownloadJsonFile<BuildManifest>(GetServerBuildManifestFilePath(version));
 
 			//Compare - Version update - Local
 			BuildManifest compareToServer = BuildManifest.CompareFiles(localBuildManifest, serverBuildManifest);
@@ -462,9 +462,9 @@ namespace ApplicationUpdater.Client
 
 		}
 
-		protected string GetSeverConfigFilePath() => GetServerApplicationPath() + "/" + Definitions.SERVER_CONFIG_FILE_NAME;
+		protected string GetServerConfigFilePath() => GetServerApplicationPath() + "/" + Definitions.SERVER_CONFIG_FILE_NAME;
 
-		protected string GetSeverBuildManifestFilePath(Version version)
+		protected string GetServerBuildManifestFilePath(Version version)
 			=> $"{GetServerApplicationPath()}/{version}/{Definitions.BUILD_MANIFEST_FILE_NAME}";
 
 		protected string GetLocalTempFilePath(Version version, string fileName)
