@@ -22,7 +22,7 @@ namespace ApplicationUpdater.Server
         {
             var manifest = BuildManifestGenerator.GenerateFromFolder(buildFolder);
 
-            var manifestFile = exportFolder + "/build_manifest.json";
+            var manifestFile = exportFolder + "/" + Definitions.BUILD_MANIFEST_FILE_NAME;
 
             var manifestData = JsonConvert.SerializeObject(manifest, Formatting.Indented);
 

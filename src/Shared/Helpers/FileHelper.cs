@@ -9,6 +9,7 @@ using System.Threading;
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using ApplicationUpdater.Shared.Models;
 
 namespace ApplicationUpdater.Shared.Helpers
 {
@@ -90,7 +91,7 @@ namespace ApplicationUpdater.Shared.Helpers
 
         public static System.Version GetStudio2Version(string studioInstallationFolder)
         {
-            var path = FindFile(studioInstallationFolder, "studio_version.txt");
+            var path = FindFile(studioInstallationFolder, Definitions.APPLICATION_VERSION_FILE);
             if (path == null)
                 return new System.Version();
             
