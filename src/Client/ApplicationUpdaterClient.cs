@@ -168,7 +168,7 @@ namespace ApplicationUpdater.Client
 			await Task.Delay(DelayUI_MS);
 
 			// Polls every 250 ms with no limit until the named process exits.
-			while (ForceSingleInstance && Shared.Helpers.FileHelper.IsProcessRunning(ApplicationName))
+			while (ForceSingleInstance && FileHelper.IsProcessRunning(ApplicationName))
 			{
 				RaiseMessage($"Application is already running. Please close any open instances of {ApplicationName}.");
 				await Task.Delay(250);
@@ -447,13 +447,13 @@ namespace ApplicationUpdater.Client
 
 			switch (PlatformHelper.GetCurrentPlatform())
 			{
-				case Shared.Helpers.Platforms.Mac:
+				case Platforms.Mac:
 					return Definitions.MAC_PLATFORM;
 
-				case Shared.Helpers.Platforms.Windows:
+				case Platforms.Windows:
 					return Definitions.WINDOWS_PLATFORM;
 
-				case Shared.Helpers.Platforms.Linux:
+				case Platforms.Linux:
 					return Definitions.LINUX_PLATFORM;
 
 				default:

@@ -124,8 +124,7 @@ namespace ApplicationUpdater.Shared.Helpers
             Logger.Log("Downloading:" + url);
             var fileData = await DownloadFileAsync(url, progress);
             var asString = System.Text.Encoding.UTF8.GetString(fileData);
-            var data = JsonConvert.DeserializeObject<T>(asString);
-            return data;
+            return JsonConvert.DeserializeObject<T>(asString);
         }
 
         public static async Task<long> GetServerFileSize(string url)
