@@ -31,9 +31,9 @@ namespace ApplicationUpdater.Client
 
         public override System.Version GetCurrentVersion()
         {
-            var data = Settings.GetValue<string>(ApplicationName.ToLowerInvariant() + "_current_version", null);
-            if(!string.IsNullOrWhiteSpace(data))
-                return new System.Version(data);
+            var currentVersionOverride = Settings.GetValue<string>(ApplicationName.ToLowerInvariant() + "_current_version", null);
+            if(!string.IsNullOrWhiteSpace(currentVersionOverride))
+                return new System.Version(currentVersionOverride);
             
             return FileHelper.GetStudio2Version(LocalInstallationFolder);
         }

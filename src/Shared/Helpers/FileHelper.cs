@@ -65,9 +65,9 @@ namespace ApplicationUpdater.Shared.Helpers
             }
         }
 
-        public static long GetFileSize(string url)
+        public static long GetFileSize(string fileName)
         {
-            using (var stream = File.OpenRead(url))
+            using (var stream = File.OpenRead(fileName))
             {
                 return stream.Length;
             }
